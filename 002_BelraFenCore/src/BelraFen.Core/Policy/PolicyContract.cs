@@ -1,0 +1,16 @@
+namespace BelraFen.Core.Policy;
+
+/// <summary>How ownership of the account was acquired.</summary>
+public enum PasswordMethod
+{
+    Unchanged,
+    Created,
+    Changed,
+    Reset,
+}
+
+public enum PolicyValueKind
+{
+    Dword,
+    Text,
+}
