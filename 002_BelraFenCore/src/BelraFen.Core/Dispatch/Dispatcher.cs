@@ -366,7 +366,7 @@ public sealed class Dispatcher
 	{
 		var state = _state.Load();
 		var executor = new ReleaseExecutor(_accounts, _sessions, _listener);
-		var leftovers = executor.Run(state, purgePasswordSecrets: false,
+		var leftovers = executor.Run(state,
 			leftover => _log.Append("error", $"release step failed: {leftover}"));
 		_sessionOpen = false;
 		_sessionId = 0;

@@ -8,9 +8,3 @@ public enum PasswordMethod
     Changed,
     Reset,
 }
-
-public enum PolicyValueKind
-{
-    Dword,
-    Text,
-}

@@ -8,8 +8,8 @@ public interface ITreeFileSystem
 {
     /// <summary>Opens the named root directory without following a link at it.</summary>
     /// <param name="path">Absolute path to open.</param>
-    /// <returns>The root node. The caller disposes it when done.</returns>
-    ITreeNode OpenRoot(string path);
+    /// <returns>The root node, or null when nothing is there. The caller disposes it when done.</returns>
+    ITreeNode? OpenRoot(string path);
 }
 
 /// <summary>How a tree entry resolved.</summary>

@@ -16,7 +16,7 @@ public static class ListenerSetup
         ServiceState current = state.Load();
         if (current.PriorRemoteDesktopRecorded) return current;
         bool alreadyOn = listener.MachineRemoteDesktopEnabled();
-        current = current with { RemoteDesktopRecorded = true, PriorRemoteDesktopEnabled = alreadyOn };
+        current = current with { PriorRemoteDesktopRecorded = true, PriorRemoteDesktopEnabled = alreadyOn };
         state.Save(current);
         if (!alreadyOn) listener.SetMachineRemoteDesktop(true);
         return current;
@@ -45,7 +45,7 @@ public static class ListenerSetup
         {
             if (listener.EnsureListener(port, out string thumbprint))
             {
-                state.Save(current with { ListenerPort = port, RemoteDesktopRecorded = true });
+                state.Save(current with { ListenerPort = port, PriorRemoteDesktopRecorded = true });
                 return new Ready(port, thumbprint);
             }
         }

@@ -152,7 +152,7 @@ public sealed class ProbeRunner(IAccountManager accounts, IServiceStateStore sta
             var current = state.Load();
             var mine = current.AccountCreated && string.Equals(current.Account, account, StringComparison.OrdinalIgnoreCase);
 
-            var plan = AccountPlanner.Plan(facts, mine, mine ? current.AppliedVersion : "", "probe", forceCreate: false);
+            var plan = AccountPlanner.Plan(facts, mine, mine ? current.AppliedVersion : "", "probe", hasPreviousPassword: false);
             if (plan.Refused)
             {
                 steps.Add(new ProbeStep("prepare_account", false, plan.RefusalMessage!, false));
@@ -353,7 +353,7 @@ public sealed class ProbeRunner(IAccountManager accounts, IServiceStateStore sta
             return;
 
         var executor = new ReleaseExecutor(accounts, sessions, listener);
-        var left = executor.Run(recorded, removeAccount: true);
+        var left = executor.Run(recorded);
         if (left.Count == 0)
         {
             state.Save(ServiceState.Empty);
