@@ -53,7 +53,7 @@ internal sealed class HandleTreeFileSystem : ITreeFileSystem
         }
 
         var root = new HandleTreeNode(handle);
-        if (root.Kind == TreeEntryKind.ReparsePoint)
+        if (root.Kind == TreeEntryKind.Link)
         {
             // the root itself is a link: the caller named the link, not what it points to, so
             // nothing is removed through it.
@@ -418,7 +418,7 @@ internal sealed class HandleTreeNode : ITreeNode
     /// </summary>
     private static TreeEntryKind KindFromAttributes(uint attributes) =>
         (attributes & FILE_ATTRIBUTE_REPARSE_POINT) != 0
-            ? TreeEntryKind.ReparsePoint
+            ? TreeEntryKind.Link
             : (attributes & FILE_ATTRIBUTE_DIRECTORY) == 0
                 ? TreeEntryKind.File
                 : TreeEntryKind.Directory;

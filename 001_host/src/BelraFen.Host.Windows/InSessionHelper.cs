@@ -181,7 +181,7 @@ internal sealed class InSessionHelper
             status = this.launcher.Status(runId);
         }
         return status.Running
-            ? HelperRun.NoResult(what, runStillAlive: true, exitCode: null, within)
+            ? HelperRun.NoResult(what, stillRunning: true, exitCode: null, within)
             : ReadResult(resultPath, what, status.ExitCode, within);
     }
 
@@ -206,7 +206,7 @@ internal sealed class InSessionHelper
         {
             var error = Marshal.GetLastWin32Error();
             return error is ERROR_FILE_NOT_FOUND or ERROR_PATH_NOT_FOUND
-                ? HelperRun.NoResult(what, runStillAlive: false, exitCode, within)
+                ? HelperRun.NoResult(what, stillRunning: false, exitCode, within)
                 : HelperRun.CouldNotRead(what, "win error " + error);
         }
 

@@ -98,7 +98,7 @@ internal sealed class WindowsSessionManager : ISessionManager, ISignedInSessions
     {
         var sessionId = FindSessionId(account);
         if (sessionId is null)
-            return new SessionSnapshot(Found: false, ClientConnected: false, Unlocked: false, ShellRunning: false);
+            return new SessionSnapshot(Exists: false, Active: false, Unlocked: false, ShellReady: false);
 
         // Explorer is not a service, and it is the shell that creates deskbands — it must be
         // running *in this session*, not merely anywhere on the machine.
@@ -107,10 +107,10 @@ internal sealed class WindowsSessionManager : ISessionManager, ISignedInSessions
         var shellRunning = connected && unlocked && ShellRunning(sessionId.Value);
 
         return new SessionSnapshot(
-            Found: true,
-            ClientConnected: connected,
+            Exists: true,
+            Active: connected,
             Unlocked: unlocked,
-            ShellRunning: shellRunning);
+            ShellReady: shellRunning);
     }
 
     public IReadOnlyList<SignedInSession> List()
@@ -187,10 +187,10 @@ internal sealed class WindowsSessionManager : ISessionManager, ISignedInSessions
 
         var run = _helpers.Run(
             sessionId,
-            helperName: "session-policy",
-            title: PolicyHelper,
-            timeout: PerUserPolicy.HelperWait,
-            arg: sid);
+            mode: "session-policy",
+            what: PolicyHelper,
+            within: PerUserPolicy.HelperWait,
+            requiredSid: sid);
 
         var text = run.Text;
         if (text is null)
@@ -316,7 +316,7 @@ internal sealed class WindowsSessionManager : ISessionManager, ISignedInSessions
                 return false;
 
             // Level(4) + padding(4) + SessionId(4) + SessionState(4) puts the flags at offset 16.
-            var lockState = Marshal.ReadInt32(buffer, offset: 16);
+            var lockState = Marshal.ReadInt32(buffer, 16);
             return lockState == NativeMethods.WtsSessionUnlock;
         }
         finally

@@ -102,7 +102,7 @@ internal sealed class WindowsAccountManager(ISystemLog log) : IAccountManager
                 continue;
             }
             using var key = Registry.LocalMachine.CreateSubKey(value.Key);
-            if (value.Kind == PolicyValueKind.SzString)
+            if (value.Kind == PolicyValueKind.Text)
             {
                 key.SetValue(value.Name, value.Data, RegistryValueKind.String);
             }

@@ -16,8 +16,7 @@ internal sealed class WindowsProbeDesktop(InSessionHelper helpers) : IProbeDeskt
             sessionId,
             "selfcheck",
             "the check inside the session",
-            TimeSpan.FromSeconds(90),
-            arguments: null);
+            TimeSpan.FromSeconds(90));
 
         var text = result.Text;
         return text is null
