@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text;
 using BelraFen.Core.Abstractions;
@@ -151,7 +152,7 @@ internal sealed class WindowsRunLauncher : IRunLauncher
             NativeMethods.ResumeThread(pi.Thread);
             NativeMethods.CloseHandle(pi.Thread);
 
-            _runs[runId] = new RunHandle(job, pi.Process, ownerAgentPid);
+            _runs[runId] = new RunHandle(job, pi.Process, ownerAgentPid, pi.ProcessId);
             _log.Log("info", $"launched run {runId} as pid {pi.ProcessId}");
             return pi.ProcessId;
         }
@@ -192,7 +193,7 @@ internal sealed class WindowsRunLauncher : IRunLauncher
         var reaped = new List<int>();
         foreach (var (id, handle) in _runs.ToArray())
         {
-            if (ownerAgentPid is int pid && handle.OwnerAgentPid != pid)
+            if (ownerAgentPid is int pid ? handle.OwnerAgentPid != pid : IsAlive(handle.OwnerAgentPid))
                 continue;
 
             if (_runs.TryRemove(id, out var removed))
@@ -200,7 +201,7 @@ internal sealed class WindowsRunLauncher : IRunLauncher
                 NativeMethods.TerminateJobObject(removed.Job, 1);
                 NativeMethods.CloseHandle(removed.Job);
                 NativeMethods.CloseHandle(removed.Process);
-                reaped.Add(removed.OwnerAgentPid);
+                reaped.Add(removed.Pid);
             }
         }
 
@@ -208,6 +209,24 @@ internal sealed class WindowsRunLauncher : IRunLauncher
             _log.Log("info", $"reaped {reaped.Count} run job(s)");
 
         return reaped;
+    }
+
+    // A pid that names no process is an owner that is gone; one that cannot be asked is left be.
+    private static bool IsAlive(int pid)
+    {
+        try
+        {
+            using var process = Process.GetProcessById(pid);
+            return !process.HasExited;
+        }
+        catch (ArgumentException)
+        {
+            return false;
+        }
+        catch (Exception error) when (error is InvalidOperationException or System.ComponentModel.Win32Exception)
+        {
+            return true;
+        }
     }
 
     private static Dictionary<string, string> ReadEnvironmentBlock(IntPtr token, string whose)
@@ -261,5 +280,5 @@ internal sealed class WindowsRunLauncher : IRunLauncher
         return Encoding.Unicode.GetBytes(sb.ToString());
     }
 
-    private sealed record RunHandle(IntPtr Job, IntPtr Process, int OwnerAgentPid);
+    private sealed record RunHandle(IntPtr Job, IntPtr Process, int OwnerAgentPid, int Pid);
 }
