@@ -27,6 +27,7 @@ internal sealed class Machine
 
     private readonly MachineFile _machine = MachineFile.FromEnvironment();
     private readonly StandInSessions _sessions;
+    private NamedPipeServerStream? _controlPipeKeeper;
 
     public Machine(LogRing ring)
     {
@@ -107,13 +108,15 @@ internal sealed class Machine
     /// </summary>
     public NamedPipeServerStream ListenControlPipe(string agentServiceName)
     {
-        var pipe = ListenProbePipe(ProtocolVersion.ControlPipeName);
+        // An instance that never accepts keeps the socket listening between two connections, as a
+        // Windows pipe name stays: a client that arrives in between waits instead of being reset.
+        _controlPipeKeeper ??= ListenProbePipe(ProtocolVersion.ControlPipeName);
         File.SetUnixFileMode(Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + ProtocolVersion.ControlPipeName), (UnixFileMode)0b111_111_111);
-        return pipe;
+        return ListenProbePipe(ProtocolVersion.ControlPipeName);
     }
 
     public NamedPipeServerStream ListenProbePipe(string name) =>
-        new(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        new(name, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
 
     /// <summary>The peer's user: root is LocalSystem, anyone else a plain user.</summary>
     public ClientToken ClientOf(NamedPipeServerStream pipe)

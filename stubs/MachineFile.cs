@@ -27,7 +27,12 @@ internal sealed class MachineFile(string root)
         return Path.Combine([root, parts[0].TrimEnd(':').ToUpperInvariant(), .. parts[1..]]);
     }
 
-    public T Read<T>(Func<MachineState, T> read) => Update(read);
+    public T Read<T>(Func<MachineState, T> read)
+    {
+        Directory.CreateDirectory(root);
+        using var held = Lock();
+        return read(Load());
+    }
 
     public void Update(Action<MachineState> change) => Update(state =>
     {
@@ -40,13 +45,15 @@ internal sealed class MachineFile(string root)
     {
         Directory.CreateDirectory(root);
         using var held = Lock();
-        var state = File.Exists(StatePath)
-            ? JsonSerializer.Deserialize<MachineState>(File.ReadAllText(StatePath), Options) ?? new MachineState()
-            : new MachineState();
+        var state = Load();
         var result = change(state);
         File.WriteAllText(StatePath, JsonSerializer.Serialize(state, Options));
         return result;
     }
+
+    private MachineState Load() => File.Exists(StatePath)
+        ? JsonSerializer.Deserialize<MachineState>(File.ReadAllText(StatePath), Options) ?? new MachineState()
+        : new MachineState();
 
     private FileStream Lock()
     {

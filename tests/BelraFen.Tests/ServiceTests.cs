@@ -218,10 +218,10 @@ public sealed class ServiceTests : IDisposable
         import socket, sys
         s = socket.socket(socket.AF_UNIX)
         s.connect(sys.argv[1])
-        s.sendall(b'{"op":"hello","protocol_version":1}\n')
         try:
+            s.sendall(b'{"op":"hello","protocol_version":1}\n')
             print(s.recv(100))
-        except ConnectionResetError:
+        except OSError:
             print(b'')
         """;
 }

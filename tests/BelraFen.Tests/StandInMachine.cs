@@ -31,11 +31,13 @@ internal sealed class StandInMachine : IDisposable
 
     public JsonNode Machine() => JsonNode.Parse(File.ReadAllText(MachineFile))!;
 
+    /// <summary>Changes the machine file by hand, holding its lock as the stand-in does.</summary>
     public void EditMachine(Action<JsonObject> edit)
     {
+        Directory.CreateDirectory(Path.GetDirectoryName(MachineFile)!);
+        using var held = new FileStream(Path.Combine(Path.GetDirectoryName(MachineFile)!, "machine.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
         var machine = File.Exists(MachineFile) ? Machine().AsObject() : new JsonObject();
         edit(machine);
-        Directory.CreateDirectory(Path.GetDirectoryName(MachineFile)!);
         File.WriteAllText(MachineFile, machine.ToJsonString());
     }
 
