@@ -103,6 +103,7 @@ internal sealed class StandInListener(MachineFile machine, ISystemLog log) : IRd
     }
 }
 
+/// <summary>The client runs in this process, so the host pid an attempt reports is this process's.</summary>
 internal sealed class StandInClient(MachineFile machine, ISystemLog log) : IRemoteDesktopClient
 {
     /// <summary>FreeRDP is what a machine other than Windows can host.</summary>

@@ -6,6 +6,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using BelraFen.Core.Abstractions;
 using BelraFen.Core.Policy;
+using BelraFen.Host.Windows;
 
 namespace BelraFen.Host.StandIn;
 
@@ -71,7 +72,7 @@ internal sealed class StandInRuns(MachineFile machine, ISystemLog log) : IRunLau
         var killed = new List<int>();
         foreach (var (runId, run) in _runs.ToArray())
         {
-            if (ownerAgentPid is int owner ? run.OwnerAgentPid != owner : IsAlive(run.OwnerAgentPid))
+            if (ownerAgentPid is int owner ? run.OwnerAgentPid != owner : WindowsRunLauncher.IsAlive(run.OwnerAgentPid))
                 continue;
             if (_runs.TryRemove(runId, out _))
             {
@@ -87,18 +88,5 @@ internal sealed class StandInRuns(MachineFile machine, ISystemLog log) : IRunLau
         if (!process.HasExited)
             process.Kill(entireProcessTree: true);
         process.Dispose();
-    }
-
-    private static bool IsAlive(int pid)
-    {
-        try
-        {
-            using var process = Process.GetProcessById(pid);
-            return !process.HasExited;
-        }
-        catch (ArgumentException)
-        {
-            return false;
-        }
     }
 }

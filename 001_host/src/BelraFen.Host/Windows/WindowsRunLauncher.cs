@@ -212,7 +212,7 @@ internal sealed class WindowsRunLauncher : IRunLauncher
     }
 
     // A pid that names no process is an owner that is gone; one that cannot be asked is left be.
-    private static bool IsAlive(int pid)
+    internal static bool IsAlive(int pid)
     {
         try
         {
