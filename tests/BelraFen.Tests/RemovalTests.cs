@@ -66,8 +66,9 @@ public sealed class RemovalTests : IDisposable
         var all = Remove(@"C:\tree");
         var again = Remove(@"C:\tree");
 
-        Assert.Equal(new TreeRemovalResult(false, []), kept with { Leftovers = [] });
+        Assert.False(kept.RootRemoved);
         Assert.Empty(kept.Leftovers);
+        Assert.True(Directory.Exists(Path.Combine(Folder(@"C:\tree"), "Kept", "inside")));
         Assert.True(all.RootRemoved);
         Assert.False(Directory.Exists(Folder(@"C:\tree")));
         Assert.True(File.Exists(Path.Combine(target, "precious")));
