@@ -63,12 +63,13 @@ public sealed class RemovalTests : IDisposable
         File.CreateSymbolicLink(Path.Combine(Folder(@"C:\tree"), "link"), target);
 
         var kept = Remove(@"C:\tree", "kept");
+        var keptStands = Directory.Exists(Path.Combine(Folder(@"C:\tree"), "Kept", "inside"));
         var all = Remove(@"C:\tree");
         var again = Remove(@"C:\tree");
 
         Assert.False(kept.RootRemoved);
         Assert.Empty(kept.Leftovers);
-        Assert.True(Directory.Exists(Path.Combine(Folder(@"C:\tree"), "Kept", "inside")));
+        Assert.True(keptStands);
         Assert.True(all.RootRemoved);
         Assert.False(Directory.Exists(Folder(@"C:\tree")));
         Assert.True(File.Exists(Path.Combine(target, "precious")));
