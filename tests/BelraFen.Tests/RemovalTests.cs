@@ -9,11 +9,12 @@ public sealed class RemovalTests : IDisposable
 
     public void Dispose() => _root.Delete(recursive: true);
 
-    private string Folder(string windowsPath) =>
-        Path.Combine([_root.FullName, windowsPath[..1], .. windowsPath[3..].Split('\\', StringSplitOptions.RemoveEmptyEntries)]);
+    private MachineFile Machine => new(_root.FullName);
+
+    private string Folder(string windowsPath) => Machine.Host(windowsPath);
 
     private TreeRemovalResult Remove(string root, params string[] keep) =>
-        TreeRemover.Remove(new StandInFiles(new MachineFile(_root.FullName)), new RemoveTreeRequest(root, new HashSet<string>(keep, StringComparer.OrdinalIgnoreCase)));
+        TreeRemover.Remove(new StandInFiles(Machine), new RemoveTreeRequest(root, new HashSet<string>(keep, StringComparer.OrdinalIgnoreCase)));
 
     [Fact]
     public void Windows_paths_refuse_what_must_not_reach_the_filesystem()
