@@ -55,8 +55,8 @@ internal sealed class AccountSession : IAccountSession
     }
 
     public bool? ScreenSaverActive() =>
-        NativeMethods.SystemParametersInfo(NativeMethods.SPI_GETSCREENSAVERRUNNING, 0, out int running, 0)
-            ? running != 0
+        NativeMethods.SystemParametersInfo(NativeMethods.SPI_GETSCREENSAVEACTIVE, 0, out int active, 0)
+            ? active != 0
             : null;
 
     public void TurnScreenSaverOff()
