@@ -66,6 +66,10 @@ internal sealed class WindowsRdpListener(ISystemLog log) : IRdpListener
 
         var ready = new TcpPortProbe().IsListening(RemoteDesktop.LoopbackHost, port, ListenerWait);
         log.Log(ready ? "info" : "warn", $"listener {name} {(ready ? "accepts" : "does not accept")} connections on port {port}");
+        if (!ready)
+        {
+            RemoveListener(port);
+        }
         return ready;
     }
 
