@@ -32,6 +32,7 @@ internal sealed class ControlPipeServer(Machine machine, Dispatcher dispatcher, 
                 if (!ClientIdentity.IsAcceptable(client, agentServiceName))
                 {
                     log.Log("warn", $"closed a control-pipe client (pid {client.ProcessId}) that is neither {agentServiceName}, SYSTEM nor an administrator");
+                    pipe.Disconnect();
                     continue;
                 }
                 Converse(pipe, stop);
@@ -47,7 +48,7 @@ internal sealed class ControlPipeServer(Machine machine, Dispatcher dispatcher, 
         }
     }
 
-    private void Converse(PipeStream pipe, CancellationToken stop)
+    private void Converse(NamedPipeServerStream pipe, CancellationToken stop)
     {
         var lines = new LineAccumulator();
         var buffer = new byte[ReadBytes];
@@ -67,6 +68,7 @@ internal sealed class ControlPipeServer(Machine machine, Dispatcher dispatcher, 
             catch (LineAccumulator.LineTooLongException error)
             {
                 log.Log("warn", $"closed a control-pipe connection: a line passed {LineAccumulator.MaxLineBytes} bytes ({error.Seen} arrived without a newline)");
+                pipe.Disconnect();
                 return;
             }
 
