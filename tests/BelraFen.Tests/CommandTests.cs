@@ -162,6 +162,16 @@ public sealed class CommandTests : IDisposable
     }
 
     [Fact]
+    public void A_step_that_failed_as_a_warning_only_does_not_fail_the_probe()
+    {
+        var report = new ProbeReport([new ProbeStep("validate", true, "ok"), new ProbeStep("session_policy", false, "not in force", Warning: true)]);
+
+        Assert.True(report.Passed);
+        Assert.Contains("[warn] session_policy:", ProbeText.Render("robot-1", report));
+        Assert.Contains(ProbeText.WarnedVerdict, ProbeText.Render("robot-1", report));
+    }
+
+    [Fact]
     public void Probe_announces_the_wait_while_someone_else_has_the_desktop()
     {
         SignedIn("alice", 1);

@@ -11,8 +11,8 @@ public readonly record struct ProbeStep(string Name, bool Ok, string Detail, boo
 /// <param name="Steps">Every step that was attempted, in order.</param>
 public sealed record ProbeReport(IReadOnlyList<ProbeStep> Steps)
 {
-    /// <summary>True when at least one step ran and every one of them succeeded.</summary>
-    public bool Passed => Steps.Count > 0 && Steps.All(step => step.Ok);
+    /// <summary>True when at least one step ran and every one of them succeeded or failed as a warning only.</summary>
+    public bool Passed => Steps.Count > 0 && Steps.All(step => step.Ok || step.Warning);
 
     /// <summary>True when some failure was recorded but did not fail the probe.</summary>
     public bool Warned => Steps.Any(step => step.Warning);

@@ -21,7 +21,7 @@ public static class ProbeText
     /// One finding, as one line.
     /// </summary>
     public static string Line(ProbeStep step) =>
-        $"  [{(!step.Ok ? "FAIL" : step.Warning ? "warn" : "ok  ")}] {step.Name}: {Flatten(step.Detail)}";
+        $"  [{(step.Warning ? "warn" : !step.Ok ? "FAIL" : "ok  ")}] {step.Name}: {Flatten(step.Detail)}";
 
     /// <summary>
     /// The findings, one per line, with the closing verdict on its own line after them.
