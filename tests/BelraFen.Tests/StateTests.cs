@@ -81,7 +81,20 @@ public sealed class StateTests : IDisposable
         Assert.Equal(first, second);
         Assert.Equal(new ServiceState(ListenerPort: first.Port, PriorRemoteDesktopRecorded: true, PriorRemoteDesktopEnabled: false), store.Load());
         Assert.Equal(["MachineRemoteDesktopEnabled ", "SetMachineRemoteDesktop True", "EnsureListener 38389", "EnsureListener 38390",
-            "EnsureListener 38390"], machine.Calls);
+            "MachineRemoteDesktopEnabled ", "EnsureListener 38390"], machine.Calls);
+    }
+
+    [Fact]
+    public void The_listener_setup_turns_Remote_Desktop_back_on_when_it_was_turned_off_after_recording()
+    {
+        var store = Store();
+        store.Save(new ServiceState(ListenerPort: 38390, PriorRemoteDesktopRecorded: true, PriorRemoteDesktopEnabled: false));
+        var machine = new RecordingMachine { RemoteDesktopOn = false };
+
+        ListenerSetup.Ensure(machine, store);
+
+        Assert.Equal(["MachineRemoteDesktopEnabled ", "SetMachineRemoteDesktop True", "EnsureListener 38390"], machine.Calls);
+        Assert.False(store.Load().PriorRemoteDesktopEnabled);
     }
 
     /// <summary>The accounts, sessions and listener of a machine that only records what it is asked.</summary>

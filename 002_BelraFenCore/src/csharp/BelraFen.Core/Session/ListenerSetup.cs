@@ -10,11 +10,16 @@ namespace BelraFen.Core.Session;
 /// </summary>
 public static class ListenerSetup
 {
-    /// <summary>Records whether Remote Desktop was on before turning it on, once; returns the state as it now reads.</summary>
+    /// <summary>Records whether Remote Desktop was on before turning it on, once, and turns it on whenever it is off; returns the state
+    /// as it now reads.</summary>
     public static ServiceState EnsureRemoteDesktopOn(IRdpListener listener, IServiceStateStore state)
     {
         ServiceState current = state.Load();
-        if (current.PriorRemoteDesktopRecorded) return current;
+        if (current.PriorRemoteDesktopRecorded)
+        {
+            if (!listener.MachineRemoteDesktopEnabled()) listener.SetMachineRemoteDesktop(true);
+            return current;
+        }
         bool alreadyOn = listener.MachineRemoteDesktopEnabled();
         current = current with { PriorRemoteDesktopRecorded = true, PriorRemoteDesktopEnabled = alreadyOn };
         state.Save(current);
