@@ -44,7 +44,7 @@ internal sealed class StandInSessions(MachineFile machine, IRemoteDesktopClient 
             }
             if (WaitForReadySession(account, SessionReadiness.SignInWait) is int sessionId)
                 return sessionId;
-            client.Disconnect(account);
+            CloseSession(account);
             notes.Add($"{attempt.Client}:{attempt.Port} (connected, but the session never became ready)");
         }
         throw new SessionOpenException("open_failed", "no client opened a ready session: " + string.Join(", ", notes));

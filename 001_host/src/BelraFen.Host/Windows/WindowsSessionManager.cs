@@ -62,7 +62,7 @@ internal sealed class WindowsSessionManager : ISessionManager, ISignedInSessions
             var sessionId = WaitForReadySession(account, SessionReadiness.SignInWait);
             if (sessionId is null)
             {
-                _remote.Disconnect(account);
+                CloseSession(account);
                 notes.Add($"{attempt.Client}:{attempt.Port} (connected, but the session never became ready)");
                 continue;
             }
