@@ -1,5 +1,5 @@
 // Stand-in for the Windows machine: the same class BelraFen.Host.Machine the Windows build makes in
-// 001_host/src/BelraFen.Host/Windows/Machine.cs, built here from the stand-in classes beside this file
+// src/BelraFen.Host/Windows/Machine.cs, built here from the stand-in classes beside this file
 // so that the real program (Program.cs, the control pipe, the Dispatcher, the probe) runs on this
 // machine. Accounts, sessions, policy and listeners live in the stand-in machine file; runs, files,
 // pipes and the listener's socket are real.
