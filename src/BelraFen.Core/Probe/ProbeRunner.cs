@@ -216,11 +216,11 @@ public sealed class ProbeRunner(IAccountManager accounts, IServiceStateStore sta
             tried.Add($"alternate listener ({error.Code})");
         }
 
-        candidates.Add(new Candidate(3389, thumbprint, Own: true));
+        candidates.Add(new Candidate(RemoteDesktop.DefaultPort, thumbprint, Own: true));
 
         foreach (var candidate in candidates)
         {
-            if (!ports.IsListening("127.0.0.2", candidate.Port, ListenWait))
+            if (!ports.IsListening(RemoteDesktop.LoopbackHost, candidate.Port, ListenWait))
             {
                 tried.Add($"{Describe(candidate)}: nothing listening");
                 continue;

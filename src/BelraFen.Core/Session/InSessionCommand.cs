@@ -91,5 +91,5 @@ public static class InSessionCommand
 
     private static InSessionArguments Refuse(string why) => new(
         "", "",
-        $"usage: BelraFen.exe <selfcheck|session-policy> <absolute path to result.json> ({why})");
+        $"{Usage} ({why})");
 }

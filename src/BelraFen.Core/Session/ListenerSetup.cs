@@ -45,7 +45,7 @@ public static class ListenerSetup
 
         IEnumerable<int> ports = current.ListenerPort != 0
             ? [current.ListenerPort]
-            : [.. RemoteDesktop.AlternatePorts.Where(port => port != 3389)];
+            : [.. RemoteDesktop.AlternatePorts.Where(port => port != RemoteDesktop.DefaultPort)];
         foreach (int port in ports)
         {
             if (listener.EnsureListener(port, out string thumbprint))

@@ -15,8 +15,6 @@ namespace BelraFen.Host.Windows;
 /// </summary>
 internal sealed class InSessionHelper
 {
-    private const int MaxResultBytes = 64 * 1024;
-
     private readonly IRunLauncher launcher;
     private readonly int ownerPid;
     private readonly string selfExecutablePath;
@@ -218,7 +216,7 @@ internal sealed class InSessionHelper
             }
 
             using var stream = new FileStream(handle, FileAccess.Read);
-            var buffer = new byte[MaxResultBytes + 1];
+            var buffer = new byte[HelperRun.MaxResultBytes + 1];
             var read = stream.ReadAtLeast(buffer, buffer.Length, throwOnEndOfStream: false);
             return HelperRun.Finished(buffer.AsSpan(0, read), what);
         }
@@ -259,8 +257,8 @@ internal sealed class InSessionHelper
 
             // the directory holds only the helper's copy and its result file, so only those two are
             // deleted — anything else in it stops the directory being empty, and stops it being removed.
-            File.Delete(InSessionCommand.Join(directory, "result.json"));
-            File.Delete(InSessionCommand.Join(directory, "BelraFen.exe"));
+            File.Delete(InSessionCommand.Join(directory, InSessionCommand.ResultFileName));
+            File.Delete(InSessionCommand.Join(directory, InSessionCommand.ExecutableName));
             Directory.Delete(directory, false);
             return true;
         }

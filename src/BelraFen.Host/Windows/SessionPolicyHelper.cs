@@ -23,7 +23,7 @@ internal static class SessionPolicyHelper
             if (self.IsSystem)
             {
                 System.Console.Error.WriteLine("session-policy writes the signed-in account's own settings, and this process is SYSTEM.");
-                return 4;
+                return PerUserPolicy.ExitWrongAccount;
             }
         }
 
@@ -35,7 +35,7 @@ internal static class SessionPolicyHelper
         catch (Exception error) when (error is System.IO.IOException or System.UnauthorizedAccessException)
         {
             System.Console.Error.WriteLine($"could not write {resultPath}: {error.Message}");
-            return 3;
+            return PerUserPolicy.ExitReportNotWritten;
         }
 
         return PerUserPolicy.ExitCode(outcome);

@@ -14,7 +14,7 @@ internal sealed class WindowsProbeDesktop(InSessionHelper helpers) : IProbeDeskt
     {
         var result = helpers.Run(
             sessionId,
-            "selfcheck",
+            InSessionCommand.SelfCheckMode,
             "the check inside the session",
             TimeSpan.FromSeconds(90));
 

@@ -187,7 +187,7 @@ internal sealed class WindowsSessionManager : ISessionManager, ISignedInSessions
 
         var run = _helpers.Run(
             sessionId,
-            mode: "session-policy",
+            mode: InSessionCommand.SessionPolicyMode,
             what: PolicyHelper,
             within: PerUserPolicy.HelperWait,
             requiredSid: sid);
