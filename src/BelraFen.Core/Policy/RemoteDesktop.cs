@@ -4,23 +4,7 @@ namespace BelraFen.Core.Policy;
 /// One attempt at the local supervisor's remote-desktop listener: which client,
 /// on which port.
 /// </summary>
-public readonly record struct RdpAttempt
-{
-    public RdpAttempt(RdpClient Client, int Port)
-    {
-        this.Client = Client;
-        this.Port = Port;
-    }
-
-    public RdpClient Client { get; init; }
-    public int Port { get; init; }
-
-    public void Deconstruct(out RdpClient Client, out int Port)
-    {
-        Client = this.Client;
-        Port = this.Port;
-    }
-}
+public readonly record struct RdpAttempt(RdpClient Client, int Port);
 
 /// <summary>
 /// What a client already does for the connection. These are fixed constants
