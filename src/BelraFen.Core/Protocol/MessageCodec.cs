@@ -71,18 +71,18 @@ public static class MessageCodec
     /// </summary>
     public static Op? ResolveOp(string op) => op switch
     {
-        "hello" => Core.Protocol.Op.Hello,
-        "status" => Core.Protocol.Op.Status,
-        "prepare_account" => Core.Protocol.Op.PrepareAccount,
-        "open_session" => Core.Protocol.Op.OpenSession,
-        "launch" => Core.Protocol.Op.Launch,
-        "run_status" => Core.Protocol.Op.RunStatus,
-        "wait" => Core.Protocol.Op.Wait,
-        "terminate" => Core.Protocol.Op.Terminate,
-        "close_session" => Core.Protocol.Op.CloseSession,
-        "release_account" => Core.Protocol.Op.ReleaseAccount,
-        "reap_orphans" => Core.Protocol.Op.ReapOrphans,
-        "logs" => Core.Protocol.Op.Logs,
+        "hello" => Op.Hello,
+        "status" => Op.Status,
+        "prepare_account" => Op.PrepareAccount,
+        "open_session" => Op.OpenSession,
+        "launch" => Op.Launch,
+        "run_status" => Op.RunStatus,
+        "wait" => Op.Wait,
+        "terminate" => Op.Terminate,
+        "close_session" => Op.CloseSession,
+        "release_account" => Op.ReleaseAccount,
+        "reap_orphans" => Op.ReapOrphans,
+        "logs" => Op.Logs,
         _ => null,
     };
 }
