@@ -270,8 +270,8 @@ public sealed class Dispatcher
 		_log.Append("info", $"open_session: {request.Account} in session {_sessionId} on port {ready.Port}");
 
 		// After the session exists, once: a pass that found no session here could not have usefully
-		// read the one the preparer's machine had (AGENTS.md § 15, "facts about the machine, not about
-		// one boot"), so doing this any earlier would answer for a session this service never saw.
+		// read the one the preparer's machine had, so doing this any earlier would answer for a session
+		// this service never saw.
 		// Counted and detailed so the counter sees a detach running without parental controls, or one
 		// that did not take, rather than inferring either from the student's machine stopping.
 		var policy = PerUserPolicy.Safely(() => _sessions.ApplyPerUserPolicy(_sessionId, request.Account));

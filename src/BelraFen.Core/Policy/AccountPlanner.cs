@@ -4,7 +4,7 @@ namespace BelraFen.Core.Policy;
 public readonly record struct AccountFacts(bool Exists, bool IsPrivileged);
 
 /// <summary>
-/// What one <c>Prepare</c> pass will do about the robot's local account. It is decided before anything is applied.
+/// What one <c>prepare_account</c> pass will do about the robot's local account. It is decided before anything is applied.
 /// It says which password handling runs (<c>created</c>, <c>changed</c>, reset or left alone). It says whether the
 /// account lost what an earlier password had encrypted for it: a fresh password can make the old content for that
 /// account unreadable. It also says whether the account's local profile is hardened.
@@ -24,7 +24,7 @@ public sealed record PreparePlan
 }
 
 /// <summary>
-/// Decides the password handling for a <c>focus.account.prepare</c> pass (<b>C7</b>).
+/// Decides the password handling for a <c>prepare_account</c> pass.
 ///
 /// <para>An account that already exists is taken over only if this service created it. Otherwise it is never used,
 /// because an account of that name is something the operator did. An account that is a member of a privileged group

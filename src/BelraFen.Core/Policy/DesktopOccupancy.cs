@@ -4,7 +4,7 @@ namespace BelraFen.Core.Policy;
 public readonly record struct SignedInSession(int SessionId, string UserName, bool Active);
 
 /// <summary>
-/// Which signed-in sessions stand between a robot launch and the desktop (<b>C8</b>).
+/// Which signed-in sessions stand between a robot launch and the desktop.
 ///
 /// <para>An unchecked launch would put the robot's application on screen for whoever is sitting in front of the
 /// machine, and anything they type would go to the robot. So the launch asks the operating system which sessions

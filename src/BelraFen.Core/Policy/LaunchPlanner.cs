@@ -1,7 +1,7 @@
 namespace BelraFen.Core.Policy;
 
 /// <summary>
-/// The environment block, command line and working directory a <c>focus.launch</c> request will start, decided
+/// The environment block, command line and working directory a <c>launch</c> request will start, decided
 /// before anything is created.
 /// </summary>
 /// <remarks>

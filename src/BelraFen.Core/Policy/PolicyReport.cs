@@ -6,7 +6,7 @@ using System.Text.Json;
 namespace BelraFen.Core.Policy;
 
 /// <summary>
-/// The result document <c>torremex-policy</c> writes and the service reads. Also the
+/// The result document <c>session-policy</c> writes and the service reads. Also the
 /// one place a peer's text is reduced to printable characters, because the same
 /// bounded strings end up in the audit log, in diagnostics and, across the
 /// service/client boundary, on the supervisor's screen.

@@ -41,7 +41,7 @@ public readonly record struct PolicyValue(
     PolicyValueKind Kind = PolicyValueKind.Dword,
     string? OverrideKey = null)
 {
-    /// <summary>The form <c>RegistryValue.Write</c>'s data takes and the audit line prints.</summary>
+    /// <summary>The form <c>RegistryKey.SetValue</c>'s data takes and the audit line prints.</summary>
     public string Data
         => Value.ToString(CultureInfo.InvariantCulture);
 

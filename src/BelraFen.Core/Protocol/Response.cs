@@ -30,24 +30,24 @@ public sealed record Response
     [JsonPropertyName("applied_version"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public string? AppliedVersion { get; init; }
     [JsonPropertyName("password_method"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public string? PasswordMethod { get; init; }
     [JsonPropertyName("dpapi_lost"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public bool? DpapiLost { get; init; }
-    // Concurrency (op.md "Shared shapes"). The session's admission policy and
-    // the arriving message's session, on an arbiter_busy refusal.
+    // open_session: the session it opened; it and status: whether that
+    // session's per-user policy is in force, and why not.
     [JsonPropertyName("session_id"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public int? SessionId { get; init; }
     [JsonPropertyName("session_policy"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public string? SessionPolicy { get; init; }
     [JsonPropertyName("session_policy_detail"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public string? SessionPolicyDetail { get; init; }
-    // Drive pool. The separate KRTS process the instance leases — for an
-    // operator hunting it in the task manager; the embed has no pid.
+    // launch: the run's host process — for an operator hunting it in the
+    // task manager — and the account variables the run did not take.
     [JsonPropertyName("pid"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public int? Pid { get; init; }
     [JsonPropertyName("account_variables_left_out"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public IReadOnlyList<string>? AccountVariablesLeftOut { get; init; }
 
-    // Typed fact per op: let alone / status: running.
+    // run_status and wait: whether the run is going, and its exit code once not.
     [JsonPropertyName("running"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public bool? Running { get; init; }
     [JsonPropertyName("exit_code"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public int? ExitCode { get; init; }
-    // let alone: leftovers name a session_directory; killed names a pid.
+    // release_account: leftovers name a release step; reap_orphans: killed names a pid.
     [JsonPropertyName("leftovers"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public IReadOnlyList<string>? Leftovers { get; init; }
     [JsonPropertyName("killed"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public IReadOnlyList<int>? Killed { get; init; }
     [JsonPropertyName("lines"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public IReadOnlyList<LogLine>? Lines { get; init; }
-    /// <summary>High-water mark the next <c>poll</c> takes up from (<c>poll.md</c>).</summary>
+    /// <summary>High-water mark the next <c>logs</c> takes up from (<c>poll.md</c>).</summary>
     [JsonPropertyName("next"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public long? Next { get; init; }
 
     public static Response Fail(string op, string? id, string code, string message) => new()
