@@ -106,7 +106,7 @@ public sealed class ProbeRunner(IAccountManager accounts, IServiceStateStore sta
     private bool WaitForFreeDesktop(string account, Recorder steps)
     {
         var started = _now();
-        var singled = "";
+        var announced = "";
         while (true)
         {
             var blocking = DesktopOccupancy.Blocking(signedIn.List(), account);
@@ -114,9 +114,9 @@ public sealed class ProbeRunner(IAccountManager accounts, IServiceStateStore sta
             {
                 var waited = _now() - started;
                 steps.Add(new ProbeStep("desktop_free", true,
-                    singled.Length == 0
+                    announced.Length == 0
                         ? "nobody else is signed in to this PC's desktop"
-                        : singled + " left the desktop after " + Minutes(waited), false));
+                        : announced + " left the desktop after " + Minutes(waited), false));
                 return true;
             }
 
@@ -130,13 +130,13 @@ public sealed class ProbeRunner(IAccountManager accounts, IServiceStateStore sta
                 return false;
             }
 
-            if (who != singled)
+            if (who != announced)
             {
                 steps.Note("Waiting for " + who + " to leave this PC's desktop: Windows on a PC opens one desktop session "
                     + "at a time, and the robot's session needs it. Press Ctrl+Alt+Del and choose Switch user (or sign out). "
                     + "The probe then goes on by itself and writes its report to a file; come back after about five minutes. "
                     + "Waiting up to " + Minutes(DesktopWait) + ".");
-                singled = who;
+                announced = who;
             }
 
             _sleep(DesktopPoll);
