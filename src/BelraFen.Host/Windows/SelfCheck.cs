@@ -19,7 +19,7 @@ internal static class SelfCheck
         var (imageCaptured, imageDetail) = Capture();
         var (elements, elementsDetail) = CountDesktopElements();
 
-        var problems = new System.Collections.Generic.List<string>();
+        var problems = new List<string>();
         if (imageDetail.Length > 0)
         {
             problems.Add($"capture: {imageDetail}");
@@ -29,7 +29,7 @@ internal static class SelfCheck
             problems.Add($"ui automation: {elementsDetail}");
         }
 
-        System.IO.File.WriteAllText(
+        File.WriteAllText(
             resultPath,
             SelfCheckReport.Encode(imageCaptured, elements, string.Join("; ", problems)));
 
@@ -62,8 +62,8 @@ internal static class SelfCheck
             return (false, "the session reports no screen");
         }
 
-        var screen = NativeMethods.GetDC(System.IntPtr.Zero);
-        if (screen == System.IntPtr.Zero)
+        var screen = NativeMethods.GetDC(IntPtr.Zero);
+        if (screen == IntPtr.Zero)
         {
             return (false, "the screen's device context could not be opened");
         }
@@ -103,7 +103,7 @@ internal static class SelfCheck
             NativeMethods.SelectObject(memory, previous);
             NativeMethods.DeleteObject(frame);
             NativeMethods.DeleteDC(memory);
-            NativeMethods.ReleaseDC(System.IntPtr.Zero, screen);
+            NativeMethods.ReleaseDC(IntPtr.Zero, screen);
         }
     }
 
@@ -147,13 +147,13 @@ internal static class SelfCheck
         IUIAutomation? automation = null;
         try
         {
-            var type = System.Type.GetTypeFromCLSID(UiAutomation.ClassId);
+            var type = Type.GetTypeFromCLSID(UiAutomation.ClassId);
             if (type is null)
             {
                 return (0, "the UI Automation client is not registered");
             }
 
-            automation = (IUIAutomation?)System.Activator.CreateInstance(type);
+            automation = (IUIAutomation?)Activator.CreateInstance(type);
             if (automation is null)
             {
                 return (0, "the UI Automation client could not be created");

@@ -22,7 +22,7 @@ internal static class SessionPolicyHelper
         {
             if (self.IsSystem)
             {
-                System.Console.Error.WriteLine("session-policy writes the signed-in account's own settings, and this process is SYSTEM.");
+                Console.Error.WriteLine("session-policy writes the signed-in account's own settings, and this process is SYSTEM.");
                 return PerUserPolicy.ExitWrongAccount;
             }
         }
@@ -30,11 +30,11 @@ internal static class SessionPolicyHelper
         var outcome = PerUserPolicy.Apply(new AccountSession());
         try
         {
-            System.IO.File.WriteAllText(resultPath, PerUserPolicyReport.Encode(outcome), NoBom);
+            File.WriteAllText(resultPath, PerUserPolicyReport.Encode(outcome), NoBom);
         }
-        catch (Exception error) when (error is System.IO.IOException or System.UnauthorizedAccessException)
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
         {
-            System.Console.Error.WriteLine($"could not write {resultPath}: {error.Message}");
+            Console.Error.WriteLine($"could not write {resultPath}: {error.Message}");
             return PerUserPolicy.ExitReportNotWritten;
         }
 
@@ -53,7 +53,7 @@ internal static class TokenInfo
     // A token's own user.
     public static SecurityIdentifier UserSid(nint token)
     {
-        NativeMethods.GetTokenInformation(token, NativeMethods.TokenUser, System.IntPtr.Zero, 0, out var needed);
+        NativeMethods.GetTokenInformation(token, NativeMethods.TokenUser, IntPtr.Zero, 0, out var needed);
         if (needed == 0)
         {
             throw new LaunchRefusedException("token_user",
@@ -80,7 +80,7 @@ internal static class TokenInfo
     public static SecurityIdentifier? ProcessUserSid(uint processId)
     {
         var process = NativeMethods.OpenProcess(NativeMethods.ProcessQueryLimitedInformation, false, processId);
-        if (process == System.IntPtr.Zero)
+        if (process == IntPtr.Zero)
         {
             return null;
         }

@@ -19,8 +19,7 @@ internal sealed class WindowsAccountManager(ISystemLog log) : IAccountManager
         {
             return new AccountFacts(false, false);
         }
-        var administrator = IsInAdministrators(sid);
-        return new AccountFacts(true, administrator);
+        return new AccountFacts(true, IsInAdministrators(sid));
     }
 
     public void CreateStandardAccount(string account, string password)
@@ -146,7 +145,7 @@ internal sealed class WindowsAccountManager(ISystemLog log) : IAccountManager
         {
             return null;
         }
-        catch (System.SystemException)
+        catch (SystemException)
         {
             return null;
         }
@@ -162,10 +161,9 @@ internal sealed class WindowsAccountManager(ISystemLog log) : IAccountManager
             return false;
         }
 
-        var handle = System.IntPtr.Zero;
         var status = NativeMethods.NetLocalGroupGetMembers(
-            null, administrators, NativeMethods.LocalGroupMembersInfoLevel0, out handle, -1, out var entriesRead, out _, System.IntPtr.Zero);
-        if (status != 0 || handle == System.IntPtr.Zero)
+            null, administrators, NativeMethods.LocalGroupMembersInfoLevel0, out var handle, -1, out var entriesRead, out _, IntPtr.Zero);
+        if (status != 0 || handle == IntPtr.Zero)
         {
             return false;
         }
@@ -176,8 +174,8 @@ internal sealed class WindowsAccountManager(ISystemLog log) : IAccountManager
             for (var index = 0; index < entriesRead; index++)
             {
                 var entry = Marshal.PtrToStructure<NativeMethods.LocalGroupMembersInfo0>(handle + index * entrySize);
-                if (entry.Sid != System.IntPtr.Zero &&
-                    string.Equals(new SecurityIdentifier(entry.Sid).Value, sidString, System.StringComparison.OrdinalIgnoreCase))
+                if (entry.Sid != IntPtr.Zero &&
+                    string.Equals(new SecurityIdentifier(entry.Sid).Value, sidString, StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
                 }
@@ -206,7 +204,7 @@ internal sealed class WindowsAccountManager(ISystemLog log) : IAccountManager
                 return name.ToString();
             }
         }
-        catch (System.SystemException)
+        catch (SystemException)
         {
             // Fall through: a caller that cannot scope the fence fails toward allowing.
         }
@@ -221,7 +219,7 @@ internal sealed class WindowsAccountManager(ISystemLog log) : IAccountManager
         sid.GetBinaryForm(sidBytes, 0);
 
         var attributes = new NativeMethods.LsaObjectAttributes { Length = Marshal.SizeOf<NativeMethods.LsaObjectAttributes>() };
-        var status = NativeMethods.LsaOpenPolicy(System.IntPtr.Zero, ref attributes, NativeMethods.PolicyLookupNames | NativeMethods.PolicyCreateAccount, out var policy);
+        var status = NativeMethods.LsaOpenPolicy(IntPtr.Zero, ref attributes, NativeMethods.PolicyLookupNames | NativeMethods.PolicyCreateAccount, out var policy);
         if (status != 0)
         {
             throw new AccountOperationException("lsa_open", $"could not open the LSA policy (win error {NativeMethods.LsaNtStatusToWinError(status)}).");
@@ -242,7 +240,7 @@ internal sealed class WindowsAccountManager(ISystemLog log) : IAccountManager
             {
                 foreach (var lsaString in rights)
                 {
-                    if (lsaString.Buffer != System.IntPtr.Zero)
+                    if (lsaString.Buffer != IntPtr.Zero)
                     {
                         Marshal.FreeHGlobal(lsaString.Buffer);
                     }
