@@ -30,8 +30,8 @@ public sealed record Response
     [JsonPropertyName("applied_version"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public string? AppliedVersion { get; init; }
     [JsonPropertyName("password_method"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public string? PasswordMethod { get; init; }
     [JsonPropertyName("dpapi_lost"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public bool? DpapiLost { get; init; }
-    // open_session: the session it opened; it and status: whether that
-    // session's per-user policy is in force, and why not.
+    // open_session: the session it opened; open_session and status: whether
+    // that session's per-user policy is in force, and why not.
     [JsonPropertyName("session_id"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public int? SessionId { get; init; }
     [JsonPropertyName("session_policy"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public string? SessionPolicy { get; init; }
     [JsonPropertyName("session_policy_detail"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public string? SessionPolicyDetail { get; init; }
