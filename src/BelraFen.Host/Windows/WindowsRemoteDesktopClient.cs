@@ -99,8 +99,7 @@ internal sealed class WindowsRemoteDesktopClient(ISystemLog log) : IRemoteDeskto
 
     private static Attempt StartMstsc(string address, string account, string password, string thumbprint, RdpConnectionSettings settings)
     {
-        // mstsc looks the credential up by the address it dials, port and all, so each listener's attempt has one of its own.
-        var target = "TERMSRV/" + address;
+        var target = "TERMSRV/" + RemoteDesktop.LoopbackHost;
         var secret = Marshal.StringToHGlobalUni(password);
         try
         {
